@@ -15,7 +15,7 @@ using System.Threading;
 
 class WindowCaption {
   const int WindowStyle = -16;
-  const int Caption = unchecked((int)0x00c00000);
+  const int Caption = 0x00c00000;
   const int ThickFrame = 0x00040000;
   /// <summary>
   /// True while hiding the caption of a maximized window has also stripped the resize frame, so a
@@ -138,7 +138,7 @@ class WindowCaption {
     int updated = visible ? style | Caption : style & ~Caption;
     bool maximized = IsZoomed(owner);
     // Only hiding the caption of a maximized window drops the resize frame as well.
-    bool hiddenMaximized = visible ? false : maximized;
+    bool hiddenMaximized = !visible && maximized;
     if (hiddenMaximized) updated &= ~ThickFrame;
     else if (removedResizeFrame) updated |= ThickFrame;
     if (style != updated) {
