@@ -4,7 +4,7 @@
  * standard output whether the pointer is over a taskbar at the top edge. The show, hide and off
  * commands go through CaptionVisible, which edits the window style and, for a maximized window,
  * calls FitMaximizedFrame to re-fit it to the monitor's work area. The watcher thread polls
- * FollowingTopTaskbar, which caches the taskbar handle per monitor and treats lastTaskbar, the
+ * PointerOverTopTaskbar, which caches the taskbar handle per monitor and treats lastOver, the
  * last state it reported, as hysteresis. The volatile watch flag is the only state the input loop
  * and the watcher share.
  */
@@ -85,9 +85,9 @@ class WindowCaption {
   static uint process;
   /// <summary>
   /// ownerWasActive remembers whether the owner was in the foreground before the taskbar took
-  /// focus; lastTaskbar is the last state printed.
+  /// focus; lastOver is the last state printed.
   /// </summary>
-  static bool ownerWasActive, lastTaskbar;
+  static bool ownerWasActive, lastOver;
   /// <summary>
   /// Written by the input loop and read by the watcher thread.
   /// </summary>
@@ -107,16 +107,16 @@ class WindowCaption {
     MonitorInfo details = new MonitorInfo();
     details.Size = Marshal.SizeOf(typeof(MonitorInfo));
     Rect outer, inner;
-    Point userArea = new Point();
+    Point clientOrigin = new Point();
     if (!GetWindowRect(owner, out outer) || !GetClientRect(owner, out inner)
-        || !ClientToScreen(owner, ref userArea)
+        || !ClientToScreen(owner, ref clientOrigin)
         || !GetMonitorInfo(MonitorFromWindow(owner, 2), ref details)) return false;
     // With a caption, border widths are the gaps between the window rectangle and the client area
     // at its screen origin: outer left -8 with the client at 0 gives 8. Without a caption the
     // window fills the work area exactly.
-    int frameLeft = hasCaption ? userArea.X - outer.Left : 0;
-    int frameBottom = hasCaption ? outer.Bottom - userArea.Y - inner.Bottom : 0;
-    int frameRight = hasCaption ? outer.Right - userArea.X - inner.Right : 0;
+    int frameLeft = hasCaption ? clientOrigin.X - outer.Left : 0;
+    int frameBottom = hasCaption ? outer.Bottom - clientOrigin.Y - inner.Bottom : 0;
+    int frameRight = hasCaption ? outer.Right - clientOrigin.X - inner.Right : 0;
     // The top border reuses the bottom width, because the gap above the client area includes the
     // caption.
     int frameTop = frameBottom;
@@ -155,7 +155,7 @@ class WindowCaption {
     return !maximized || FitMaximizedFrame(visible);
   }
 
-  static bool FollowingTopTaskbar() {
+  static bool PointerOverTopTaskbar() {
     IntPtr monitor = MonitorFromWindow(owner, 2);
     MonitorInfo details = new MonitorInfo();
     details.Size = Marshal.SizeOf(typeof(MonitorInfo));
@@ -201,7 +201,7 @@ class WindowCaption {
     if (GetAncestor(window, 2) != taskbar) return false;
     // Once over, the state stays over while the taskbar is uncovered, even if the cursor leaves;
     // entering needs the cursor inside the overlap and the taskbar's height.
-    if (lastTaskbar) return true;
+    if (lastOver) return true;
     return cursor.X >= left && cursor.X < right
       && cursor.Y >= details.Bounds.Top && cursor.Y < taskbarRect.Bottom;
   }
@@ -221,9 +221,9 @@ class WindowCaption {
     // otherwise; with watch off it settles on away. A failed write ends the thread.
     new Thread(delegate() {
       while (true) {
-        bool over = watch && FollowingTopTaskbar();
-        if (lastTaskbar != over) {
-          lastTaskbar = over;
+        bool over = watch && PointerOverTopTaskbar();
+        if (lastOver != over) {
+          lastOver = over;
           try { Console.WriteLine(over ? "over" : "away"); }
           catch (System.IO.IOException) { return; }
         }
